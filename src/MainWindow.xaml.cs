@@ -157,9 +157,11 @@ namespace MSDN_to_USB
           // view getLocalStoreValue reads from.
           if (Environment.Is64BitOperatingSystem)
           {
-            RegistryKey machineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            sorry = machineKey.OpenSubKey(@"SOFTWARE\Microsoft\Help\v1.0",true);
-            sorry.SetValue("LocalStore", localStoreDir);
+            using (RegistryKey machineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (sorry = machineKey.OpenSubKey(@"SOFTWARE\Microsoft\Help\v1.0",true))
+            {
+              sorry.SetValue("LocalStore", localStoreDir);
+            }
           }
           else
           {
@@ -237,12 +239,14 @@ namespace MSDN_to_USB
           {
             registryView = RegistryView.Registry64;
           }
-          RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
-          RegistryKey helpLibAgent = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Help\v1.0");
           string localStoreDir = null;
-          if(helpLibAgent != null)
+          using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView))
+          using (RegistryKey helpLibAgent = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Help\v1.0"))
           {
-            localStoreDir = (string)helpLibAgent.GetValue("LocalStore");
+            if(helpLibAgent != null)
+            {
+              localStoreDir = (string)helpLibAgent.GetValue("LocalStore");
+            }
           }
           return localStoreDir;
         }
