@@ -151,16 +151,16 @@ namespace MSDN_to_USB
           #endregion
 
           #region Updating Help Library Agent registry
-          RegistryKey sorry;
+          RegistryKey helpLibAgent;
 
           // On a 64-bit system the value is written through the 64-bit registry view, matching the
           // view getLocalStoreValue reads from.
           if (Environment.Is64BitOperatingSystem)
           {
             using (RegistryKey machineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (sorry = machineKey.OpenSubKey(@"SOFTWARE\Microsoft\Help\v1.0",true))
+            using (helpLibAgent = machineKey.OpenSubKey(@"SOFTWARE\Microsoft\Help\v1.0",true))
             {
-              sorry.SetValue("LocalStore", localStoreDir);
+              helpLibAgent.SetValue("LocalStore", localStoreDir);
             }
           }
           else
