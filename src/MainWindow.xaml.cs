@@ -77,18 +77,18 @@ namespace MSDN_to_USB
             return;
           }
 
-          Microsoft.Win32.SaveFileDialog ofd = new Microsoft.Win32.SaveFileDialog();
-          ofd.FileName = "MSDN HelpLibrary";
-          ofd.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+          Microsoft.Win32.SaveFileDialog sfd = new Microsoft.Win32.SaveFileDialog();
+          sfd.FileName = "MSDN HelpLibrary";
+          sfd.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
 
           // ShowDialog returns a nullable bool; Value is false on cancel, so nothing is copied
           // then.
-          if(ofd.ShowDialog().Value)
+          if(sfd.ShowDialog().Value)
           {
             DirectoryInfo dirLocalStore = new DirectoryInfo(localStoreDir);
             // DriveInfo takes the root of the chosen path, so free space is that of the
             // destination drive, not the folder.
-            DriveInfo destDrive = new DriveInfo(ofd.FileName);
+            DriveInfo destDrive = new DriveInfo(sfd.FileName);
 
             // The whole library size is compared with the drive's free space before copying, so a
             // copy that cannot fit is never started.
@@ -98,9 +98,9 @@ namespace MSDN_to_USB
               return;
             }
 
-            directoryCopy(localStoreDir, ofd.FileName);
+            directoryCopy(localStoreDir, sfd.FileName);
 
-            System.Windows.MessageBox.Show("Successfully copied " + localStoreDir + " to " + ofd.FileName, "Done.");
+            System.Windows.MessageBox.Show("Successfully copied " + localStoreDir + " to " + sfd.FileName, "Done.");
           }
         }
 
