@@ -269,19 +269,19 @@ namespace MSDN_to_USB
 
           // Get the files in the directory and copy them to the new location.
           FileInfo[] files = dir.GetFiles();
-          string tempPath;
+          string destFilePath;
           foreach (FileInfo file in files)
           {
-            tempPath = destDirName +"\\"+ file.Name;
-            file.CopyTo(tempPath, true);
+            destFilePath = destDirName +"\\"+ file.Name;
+            file.CopyTo(destFilePath, true);
           }
 
           // Copy subdirectories and their contents to new location.
-          string temppath;
+          string destSubDirPath;
           foreach (DirectoryInfo subdir in dirs)
           {
-            temppath = destDirName +"\\"+ subdir.Name;
-            directoryCopy(subdir.FullName, temppath);
+            destSubDirPath = destDirName +"\\"+ subdir.Name;
+            directoryCopy(subdir.FullName, destSubDirPath);
         }
       }
 
